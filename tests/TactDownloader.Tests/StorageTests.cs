@@ -35,6 +35,9 @@ public class StorageTests
         {
             writer.Add(Key(1), [1, 2, 3]);
             writer.WriteIndexes();
+            writer.Add(Key(4), [6]);
+            writer.WriteIndexes(); // a second commit goes to new shards, never over the first ones
+            Assert.Equal(16, Directory.GetFiles(Path.GetDirectoryName(data), "??00000002.idx").Length);
             writer.Add(Key(2), [4, 5]); // only in the journal
         }
         long length = new FileInfo(data).Length;
@@ -43,7 +46,7 @@ public class StorageTests
         using (var writer = new CascWriter(dir, true))
         {
             Assert.True(writer.ContinuedExisting);
-            Assert.Equal(2, writer.PreexistingEntries);
+            Assert.Equal(3, writer.PreexistingEntries);
             Assert.True(writer.Contains(Hex(Key(1))));
             Assert.True(writer.Contains(Hex(Key(2))));
             Assert.False(writer.Contains(Hex(Key(3)))); // runs past the data file

@@ -394,6 +394,7 @@ public sealed class CascWriter : IDisposable
             long blocks = (fs.Position + IdxBlockSize - 1) / IdxBlockSize;
             fs.SetLength((blocks + 1) * IdxBlockSize);
         }
+        _indexSequence++; // the next call writes new shards and leaves these committed ones intact
 
         foreach (var old in Directory.GetFiles(_dataDir, "*.idx"))
         {
