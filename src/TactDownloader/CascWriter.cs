@@ -97,13 +97,13 @@ public sealed class CascWriter : IDisposable
                 {
                     int o = pos + i * 18;
                     var key9 = idx.AsSpan(o, 9).ToArray();
-                    long offHi = 0;
+                    long archiveOffset = 0;
                     for (int k = 0; k < 5; k++)
                     {
-                        offHi = (offHi << 8) | idx[o + 9 + k]; // big-endian codec
+                        archiveOffset = (archiveOffset << 8) | idx[o + 9 + k]; // big-endian codec
                     }
                     int entrySize = (int)BinaryPrimitives.ReadUInt32LittleEndian(idx.AsSpan(o + 9 + 5));
-                    AddKnown(key9, (int)(offHi >> 30), offHi & ((1L << 30) - 1), entrySize);
+                    AddKnown(key9, (int)(archiveOffset >> 30), archiveOffset & ((1L << 30) - 1), entrySize);
                 }
             }
 
@@ -162,7 +162,7 @@ public sealed class CascWriter : IDisposable
             {
                 return false;
             }
-            _currentIndex = tail;
+            _currentArchive = tail;
             _current = new FileStream(Path.Combine(_dataDir, $"data.{tail:D3}"), FileMode.Open, FileAccess.Write, FileShare.None, 1 << 20);
             _current.Position = _current.Length; // a byte-level torn tail is abandoned
             _indexSequence = maxSeq + 1;
@@ -236,8 +236,8 @@ public sealed class CascWriter : IDisposable
     private void OpenNext()
     {
         _current?.Dispose();
-        _currentIndex++;
-        _current = new FileStream(Path.Combine(_dataDir, $"data.{_currentIndex:D3}"), FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20);
+        _currentArchive++;
+        _current = new FileStream(Path.Combine(_dataDir, $"data.{_currentArchive:D3}"), FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20);
     }
 
     /// <summary>True when an entry with this key (by its first 9 bytes) is stored.</summary>
@@ -245,7 +245,7 @@ public sealed class CascWriter : IDisposable
 
     private readonly List<(byte[] key9, int archive, long offset, int size)> _entries = new(200_000);
     private readonly HashSet<string> _stored = new(StringComparer.Ordinal);
-    private int _currentIndex = -1;
+    private int _currentArchive = -1;
     private int _indexSequence = 1;
 
     /// <summary>Data bytes written, excluding the 30 byte headers.</summary>
@@ -284,11 +284,11 @@ public sealed class CascWriter : IDisposable
         _current.Write(header);
         _current.Write(blteData);
 
-        var k9 = new byte[9];
-        Array.Copy(ekey, k9, 9);
-        _entries.Add((k9, _currentIndex, offset, totalSize));
+        var key9 = new byte[9];
+        Array.Copy(ekey, key9, 9);
+        _entries.Add((key9, _currentArchive, offset, totalSize));
         BytesStored += blteData.Length;
-        _journal!.WriteLine($"{hex} {_currentIndex} {offset} {totalSize}");
+        _journal!.WriteLine($"{hex} {_currentArchive} {offset} {totalSize}");
         if (++_sinceFlush >= JournalFlushInterval)
         {
             _current.Flush();
@@ -347,10 +347,10 @@ public sealed class CascWriter : IDisposable
             {
                 int o = i * 18;
                 Array.Copy(list[i].key9, 0, entries, o, 9);
-                long offHi = ((long)list[i].Archive << 30) | list[i].Offset;
+                long archiveOffset = ((long)list[i].Archive << 30) | list[i].Offset;
                 for (int k = 0; k < 5; k++)
                 {
-                    entries[o + 9 + k] = (byte)(offHi >> ((4 - k) * 8)); // big-endian
+                    entries[o + 9 + k] = (byte)(archiveOffset >> ((4 - k) * 8)); // big-endian
                 }
                 BinaryPrimitives.WriteUInt32LittleEndian(entries.AsSpan(o + 9 + 5), (uint)list[i].Size);
             }
@@ -366,10 +366,10 @@ public sealed class CascWriter : IDisposable
             header[7] = IdxFileOffsetBits;
             BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(8), 0x40_0000_0000UL);
 
-            uint dummyHash = 0, entriesHash = 0;
+            uint entriesHash = 0, secondaryHash = 0;
             for (int i = 0; i < list.Count; i++)
             {
-                Jenkins.HashLittle2(entries.AsSpan(i * 18, 18), ref dummyHash, ref entriesHash);
+                Jenkins.HashLittle2(entries.AsSpan(i * 18, 18), ref entriesHash, ref secondaryHash);
             }
 
             // --- compose the file ---
@@ -388,7 +388,7 @@ public sealed class CascWriter : IDisposable
                 fs.WriteByte(0);
             }
             W32((uint)size);
-            W32(dummyHash);
+            W32(entriesHash);
             fs.Write(entries);
 
             long blocks = (fs.Position + IdxBlockSize - 1) / IdxBlockSize;
