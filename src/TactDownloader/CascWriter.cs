@@ -93,17 +93,17 @@ public sealed class CascWriter : IDisposable
                 {
                     continue;
                 }
-                for (int i = 0; i < size / 18; i++)
+                for (int i = 0; i < size / IdxEntryLength; i++)
                 {
-                    int o = pos + i * 18;
-                    var key9 = idx.AsSpan(o, 9).ToArray();
+                    int o = pos + i * IdxEntryLength;
+                    var key9 = idx.AsSpan(o, IdxKeyBytes).ToArray();
                     long archiveOffset = 0;
-                    for (int k = 0; k < 5; k++)
+                    for (int k = 0; k < IdxOffsetBytes; k++)
                     {
-                        archiveOffset = (archiveOffset << 8) | idx[o + 9 + k]; // big-endian codec
+                        archiveOffset = (archiveOffset << 8) | idx[o + IdxKeyBytes + k]; // big-endian codec
                     }
-                    int entrySize = (int)BinaryPrimitives.ReadUInt32LittleEndian(idx.AsSpan(o + 9 + 5));
-                    AddKnown(key9, (int)(archiveOffset >> 30), archiveOffset & ((1L << 30) - 1), entrySize);
+                    int entrySize = (int)BinaryPrimitives.ReadUInt32LittleEndian(idx.AsSpan(o + IdxKeyBytes + IdxOffsetBytes));
+                    AddKnown(key9, (int)(archiveOffset >> IdxFileOffsetBits), archiveOffset & ((1L << IdxFileOffsetBits) - 1), entrySize);
                 }
             }
 
@@ -130,7 +130,7 @@ public sealed class CascWriter : IDisposable
                     {
                         break; // garbled final line after a crash
                     }
-                    if (key9.Length < 9)
+                    if (key9.Length < IdxKeyBytes)
                     {
                         break;
                     }
@@ -144,7 +144,7 @@ public sealed class CascWriter : IDisposable
                     {
                         break; // entry runs past the data actually written
                     }
-                    AddKnown(key9[..9], arc, off, size);
+                    AddKnown(key9[..IdxKeyBytes], arc, off, size);
                 }
             }
 
@@ -241,7 +241,7 @@ public sealed class CascWriter : IDisposable
     }
 
     /// <summary>True when an entry with this key (by its first 9 bytes) is stored.</summary>
-    public bool Contains(string ekeyHex) => ekeyHex.Length >= 18 && _stored.Contains(ekeyHex[..18]);
+    public bool Contains(string ekeyHex) => ekeyHex.Length >= PrefixHexLength && _stored.Contains(ekeyHex[..PrefixHexLength]);
 
     private readonly List<(byte[] key9, int archive, long offset, int size)> _entries = new(200_000);
     private readonly HashSet<string> _stored = new(StringComparer.Ordinal);
@@ -255,7 +255,7 @@ public sealed class CascWriter : IDisposable
     public void Add(byte[] ekey, byte[] blteData)
     {
         string hex = Convert.ToHexString(ekey).ToLowerInvariant();
-        string hex9 = hex[..18];
+        string hex9 = hex[..PrefixHexLength];
         if (!_stored.Add(hex9))
         {
             return;
@@ -284,8 +284,8 @@ public sealed class CascWriter : IDisposable
         _current.Write(header);
         _current.Write(blteData);
 
-        var key9 = new byte[9];
-        Array.Copy(ekey, key9, 9);
+        var key9 = new byte[IdxKeyBytes];
+        Array.Copy(ekey, key9, IdxKeyBytes);
         _entries.Add((key9, _currentArchive, offset, totalSize));
         BytesStored += blteData.Length;
         _journal!.WriteLine($"{hex} {_currentArchive} {offset} {totalSize}");
@@ -300,7 +300,7 @@ public sealed class CascWriter : IDisposable
     private static int Bucket(byte[] key9)
     {
         byte b = 0;
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < IdxKeyBytes; i++)
         {
             b ^= key9[i];
         }
@@ -342,17 +342,17 @@ public sealed class CascWriter : IDisposable
             var list = buckets[b];
             list.Sort((x, y) => x.key9.AsSpan().SequenceCompareTo(y.key9));
 
-            var entries = new byte[list.Count * 18];
+            var entries = new byte[list.Count * IdxEntryLength];
             for (int i = 0; i < list.Count; i++)
             {
-                int o = i * 18;
-                Array.Copy(list[i].key9, 0, entries, o, 9);
-                long archiveOffset = ((long)list[i].Archive << 30) | list[i].Offset;
-                for (int k = 0; k < 5; k++)
+                int o = i * IdxEntryLength;
+                Array.Copy(list[i].key9, 0, entries, o, IdxKeyBytes);
+                long archiveOffset = ((long)list[i].Archive << IdxFileOffsetBits) | list[i].Offset;
+                for (int k = 0; k < IdxOffsetBytes; k++)
                 {
-                    entries[o + 9 + k] = (byte)(archiveOffset >> ((4 - k) * 8)); // big-endian
+                    entries[o + IdxKeyBytes + k] = (byte)(archiveOffset >> ((4 - k) * 8)); // big-endian
                 }
-                BinaryPrimitives.WriteUInt32LittleEndian(entries.AsSpan(o + 9 + 5), (uint)list[i].Size);
+                BinaryPrimitives.WriteUInt32LittleEndian(entries.AsSpan(o + IdxKeyBytes + IdxOffsetBytes), (uint)list[i].Size);
             }
 
             // --- header, padded to a 16 byte boundary ---
@@ -369,14 +369,13 @@ public sealed class CascWriter : IDisposable
             uint entriesHash = 0, secondaryHash = 0;
             for (int i = 0; i < list.Count; i++)
             {
-                Jenkins.HashLittle2(entries.AsSpan(i * 18, 18), ref entriesHash, ref secondaryHash);
+                Jenkins.HashLittle2(entries.AsSpan(i * IdxEntryLength, IdxEntryLength), ref entriesHash, ref secondaryHash);
             }
 
             // --- compose the file ---
             string path = Path.Combine(_dataDir, $"{b:x2}{_indexSequence:x8}.idx");
             written.Add(path);
             using var fs = new FileStream(path, FileMode.Create, FileAccess.Write);
-            ulong size = (ulong)entries.Length;
             var u32 = new byte[4];
             void W32(uint v) { BinaryPrimitives.WriteUInt32LittleEndian(u32, v); fs.Write(u32); }
 
@@ -387,7 +386,7 @@ public sealed class CascWriter : IDisposable
             {
                 fs.WriteByte(0);
             }
-            W32((uint)size);
+            W32((uint)entries.Length);
             W32(entriesHash);
             fs.Write(entries);
 
