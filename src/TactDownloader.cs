@@ -252,11 +252,11 @@ public static class TactClient
 		int tagCount = (data[4] << 8) | data[5];
 		int numFiles = (data[6] << 24) | (data[7] << 16) | (data[8] << 8) | data[9];
 		int off = 10;
-		int tagMask = (numFiles + 7) / 8;
+		int tagMaskBytes = (numFiles + 7) / 8;
 		for (int t = 0; t < tagCount; t++)
 		{
 			while (data[off] != 0) off++;
-			off += 1 + 2 + tagMask;
+			off += 1 + 2 + tagMaskBytes;
 		}
 
 		string gameDir = Path.Combine(outDir, build.BranchFolder);
@@ -308,15 +308,14 @@ public static class TactClient
 	public static void WriteMetadata(string outDir, BuildManifest build)
 	{
 		string[] cdnHosts = [.. build.Cdns.Select(c => new Uri(c).Host).Distinct()];
-		string cdnHosts2 = string.Join(' ', cdnHosts);
 		string mirrors = string.Join(' ', cdnHosts.Select((h, i) =>
 			$"https://{h}/?{(i == 0 ? "" : "fallback=1&")}maxhosts=4"));
 		File.WriteAllText(Path.Combine(outDir, ".build.info"),
 			 "Branch!STRING:0|Active!DEC:1|Build Key!HEX:16|CDN Key!HEX:16|Install Key!HEX:16|IM Size!DEC:4|" +
-				 $"CDN Path!STRING:0|CDN Hosts!STRING:0|CDN Servers!STRING:0|Tags!STRING:0|Armadillo!STRING:0|" +
-				 $"Last Activated!STRING:0|Version!STRING:0|Product!STRING:0\n" +
+				 "CDN Path!STRING:0|CDN Hosts!STRING:0|CDN Servers!STRING:0|Tags!STRING:0|Armadillo!STRING:0|" +
+				 "Last Activated!STRING:0|Version!STRING:0|Product!STRING:0\n" +
 				 $"eu|1|{build.BuildConfig}|{build.CdnConfig}|{build.InstallKey}||tpr/wow|" +
-				 $"{cdnHosts2}|{mirrors}|Windows x86_64 EU?:{build.Locale} text?:{build.Locale} speech?|||" +
+				 $"{string.Join(' ', cdnHosts)}|{mirrors}|Windows x86_64 EU?:{build.Locale} text?:{build.Locale} speech?|||" +
 				 $"{build.Version}|{build.Product}\n");
 		string branchDir = Path.Combine(outDir, build.BranchFolder);
 		Directory.CreateDirectory(branchDir);
