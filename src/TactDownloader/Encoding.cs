@@ -14,15 +14,15 @@ namespace TactDownloader
             int ckeyLen = d[3], ekeyLen = d[4];
             ushort ckeyPageKb = BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(5));
             int ckeyPages = (int)BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(9));
-            int ckeyIndexLen = (int)BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(18));
-            int pages = 22 + ckeyIndexLen + ckeyPages * (ckeyLen + 16);
+            int especBlockLen = (int)BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(18));
+            int pagesStart = 22 + especBlockLen + ckeyPages * (ckeyLen + 16);
 
             int pageBytes = ckeyPageKb * 1024;
             ByCKey = new(220_000, StringComparer.Ordinal);
 
             for (int i = 0; i < ckeyPages; i++)
             {
-                int page = pages + i * pageBytes;
+                int page = pagesStart + i * pageBytes;
                 int p = page;
                 while (p + 6 + ckeyLen <= page + pageBytes)
                 {
